@@ -95,11 +95,8 @@ namespace Quest.Tuning.SQLSvr.TraceMain
                             {
                                 logTotal = Convert.ToInt32(TXMLOperator.readNodeValue(xmlReader));
                             }
-                            else if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "EventName")
+                            else if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "Debug")
                             {
-                                // This branch tests the same element name as the earlier EventName
-                                // branch, which always matches first, so it is never reached and
-                                // bDebug stays false.
                                 bDebug = Convert.ToBoolean(TXMLOperator.readNodeValue(xmlReader));
                             }
                         }
