@@ -24,8 +24,8 @@ namespace MainApp
         private readonly long FHandle = Process.GetCurrentProcess().Id * 1000L + Interlocked.Increment(ref FCount);
         private readonly Socket FListener = NewSocket();
         private long FHelperHandle;
+        private Process FHelper;
 
-        public Process Helper { get; private set; }
         public string SettingsFile { get; private set; }
 
         public MainApplication(string aEventName, string aLogPath, string aLogName, int aLogSize, int aLogTotal, bool aDebug)
@@ -39,7 +39,7 @@ namespace MainApp
                 new XElement("LogFileSize", aLogSize), new XElement("TotalLogFile", aLogTotal),
                 new XElement("Debug", aDebug))).Save(SettingsFile);
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TraceMain.exe");
-            Helper = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + SettingsFile + "\"") { UseShellExecute = false });
+            FHelper = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + SettingsFile + "\"") { UseShellExecute = false });
             if (!FListener.Poll(30000000, SelectMode.SelectRead))
             {
                 throw new TimeoutException("TraceMain sent no handshake.");
@@ -105,7 +105,7 @@ namespace MainApp
             message[7] = (long)XInternAtom(display, "WM_DELETE_WINDOW", false);
             XSendEvent(display, window, false, IntPtr.Zero, message);
             XCloseDisplay(display);
-            if (!Helper.WaitForExit(10000))
+            if (!FHelper.WaitForExit(10000))
             {
                 throw new TimeoutException("TraceMain did not close.");
             }
@@ -114,9 +114,9 @@ namespace MainApp
         public void Dispose()
         {
             FListener.Close();
-            if (!Helper.HasExited)
+            if (!FHelper.HasExited)
             {
-                Helper.Kill();
+                FHelper.Kill();
             }
         }
 
