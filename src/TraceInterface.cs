@@ -129,8 +129,8 @@ namespace Quest.Tuning.SQLSvr.TraceMain
 
         /// <summary>
         /// Returns a fresh temp file path with the file itself removed. Path.GetTempFileName
-        /// creates an empty file, and it is deleted here so only the name is kept. A failure clears
-        /// the name and the loop tries again, with no limit on retries.
+        /// creates an empty file, and it is deleted here so only the name is kept. A failure goes to
+        /// the caller, which answers -1.
         /// </summary>
         private static string GetTempFileName()
         {
@@ -148,6 +148,7 @@ namespace Quest.Tuning.SQLSvr.TraceMain
                 catch
                 {
                     tmpFilename = string.Empty;
+                    throw;
                 }
             } while (string.IsNullOrEmpty(tmpFilename));
             return tmpFilename;
