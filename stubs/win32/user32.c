@@ -74,21 +74,33 @@ static int64_t dispatch(intptr_t hwnd, intptr_t wParam, COPYDATASTRUCT *data)
 
 typedef struct { intptr_t hwnd; int server; } listener_t;
 
+typedef struct { intptr_t hwnd; intptr_t wParam; COPYDATASTRUCT *data; int64_t result; } call_t;
+
+/* Runs one dispatch on a thread of its own that ends with it, so that the runtime forgets the
+   thread: neither its exit nor its garbage collector then waits for the listener. */
+static void *call(void *arg)
+{
+    call_t *c = arg;
+    MonoThread *thread = mono_thread_attach(mono_get_root_domain());
+    c->result = dispatch(c->hwnd, c->wParam, c->data);
+    mono_thread_detach(thread);
+    return NULL;
+}
+
 static void *serve(void *arg)
 {
     listener_t *listener = arg;
     for (int client; (client = accept(listener->server, NULL, NULL)) >= 0; close(client)) {
-        int64_t head[3], result;
+        int64_t head[3];
         if (!transfer(client, head, sizeof head, 0))
             continue;
         COPYDATASTRUCT data = { (intptr_t)head[1], (int32_t)head[2], malloc(head[2] + 1) };
         if (transfer(client, data.lpData, head[2], 0)) {
-            /* Attached only while it dispatches, so that the runtime need not wait for this
-               thread to end. */
-            MonoThread *thread = mono_thread_attach(mono_get_root_domain());
-            result = dispatch(listener->hwnd, (intptr_t)head[0], &data);
-            mono_thread_detach(thread);
-            transfer(client, &result, sizeof result, 1);
+            call_t c = { listener->hwnd, (intptr_t)head[0], &data, 0 };
+            pthread_t thread;
+            if (pthread_create(&thread, NULL, call, &c) == 0)
+                pthread_join(thread, NULL);
+            transfer(client, &c.result, sizeof c.result, 1);
         }
         free(data.lpData);
     }
