@@ -125,7 +125,7 @@ namespace Quest.Tuning.SQLSvr.TraceMain
             TLogMessage.WriteToLogFile = bolDebug;
         }
 
-		#region ExecuteNonDispath
+		#region ExecuteNonDispatch
 
         /// <summary>
         /// Returns a fresh temp file path with the file itself removed. Path.GetTempFileName
@@ -334,7 +334,7 @@ namespace Quest.Tuning.SQLSvr.TraceMain
         #endregion
 
         /// <summary>
-        /// Destory object
+        /// Destroy object
         /// </summary>
         public static void Destroy()
         {

@@ -72,7 +72,7 @@ namespace Quest.Tuning.SQLSvr.TraceMain
         private const string XML_NODE_TAG_ARGUMENTLIST = "Argumentlist";
         private const string XML_NODE_TAG_ARGUMENT = "Argument";
         private const string XML_NODE_ATTR_NAME = "Name";
-        private const string XMO_NODE_ATTR_RETURNTYE = "ReturnType";
+        private const string XML_NODE_ATTR_RETURNTYPE = "ReturnType";
 
         private const string COMMAND_InitTraceFileQuery = "InitTraceFileQuery";
         private const string COMMAND_InitTraceMonitorQuery = "InitTraceMonitorQuery";
@@ -148,7 +148,7 @@ namespace Quest.Tuning.SQLSvr.TraceMain
                                     {
                                         FXMLCommand = ParseCommand(xmlReader.Value);
                                     }
-                                    else if (xmlReader.Name == XMO_NODE_ATTR_RETURNTYE)
+                                    else if (xmlReader.Name == XML_NODE_ATTR_RETURNTYPE)
                                     {
                                         FReturnType = ParseReturnType(xmlReader.Value);
                                     }
