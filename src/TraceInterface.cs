@@ -64,11 +64,10 @@ namespace Quest.Tuning.SQLSvr.TraceMain
                         {
                             if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "CopyDataHandle")
                             {
-                                string s = TXMLOperator.readNodeValue(xmlReader);
                                 // The handle arrives as a decimal number and is widened through
                                 // long, so a 64-bit handle value fits. A non-numeric value throws
                                 // and fails the whole handshake.
-                                FUIACopyDataHandle = (IntPtr)long.Parse(s);
+                                FUIACopyDataHandle = (IntPtr)long.Parse(TXMLOperator.readNodeValue(xmlReader));
                             }
                             else if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "EventName")
                             {
@@ -172,29 +171,23 @@ namespace Quest.Tuning.SQLSvr.TraceMain
                 case TTraceQueryCommand.InitTraceFileQuery:
                     // Arguments are positional; a command with fewer arguments than its case reads
                     // throws ArgumentOutOfRangeException.
-                    int r1 = FQuery.InitTraceFileQuery(cmd.ArgList[0]);
-                    res = r1.ToString();
+                    res = FQuery.InitTraceFileQuery(cmd.ArgList[0]).ToString();
                     break;
                 case TTraceQueryCommand.InitTraceMonitorQuery:
-                    int r2 = FQuery.InitTraceMonitorQuery(cmd.ArgList[0], cmd.ArgList[1], cmd.ArgList[2]);
-                    res = r2.ToString();
+                    res = FQuery.InitTraceMonitorQuery(cmd.ArgList[0], cmd.ArgList[1], cmd.ArgList[2]).ToString();
                     break;
                 case TTraceQueryCommand.InitTraceTableQuery:
-                    int r3 = FQuery.InitTraceTableQuery(cmd.ArgList[0], cmd.ArgList[1], cmd.ArgList[2], 
-                        cmd.ArgList[3], cmd.ArgList[4]);
-                    res = r3.ToString();
+                    res = FQuery.InitTraceTableQuery(cmd.ArgList[0], cmd.ArgList[1], cmd.ArgList[2], 
+                        cmd.ArgList[3], cmd.ArgList[4]).ToString();
                     break;
                 case TTraceQueryCommand.IsNull:
-                    bool r4 = FQuery.IsNull(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r4.ToString();
+                    res = FQuery.IsNull(Convert.ToInt32(cmd.ArgList[0])).ToString();
                     break;
                 case TTraceQueryCommand.Next:
-                    bool r5 = FQuery.Next();
-                    res = r5.ToString();
+                    res = FQuery.Next().ToString();
                     break;
                 case TTraceQueryCommand.NextResult:
-                    bool r6 = FQuery.NextResult();
-                    res = r6.ToString();
+                    res = FQuery.NextResult().ToString();
                     break;
                 case TTraceQueryCommand.Open:
                     FQuery.Open();
@@ -209,63 +202,49 @@ namespace Quest.Tuning.SQLSvr.TraceMain
                     FQuery.Stop();
                     break;
                 case TTraceQueryCommand.EOD:
-                    bool r7 = FQuery.EOD();
-                    res = r7.ToString();
+                    res = FQuery.EOD().ToString();
                     break;
                 case TTraceQueryCommand.EOF:
-                    bool r8 = FQuery.EOF();
-                    res = r8.ToString();
+                    res = FQuery.EOF().ToString();
                     break;
                 case TTraceQueryCommand.GetInteger:
-                    int r9 = FQuery.GetInteger(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r9.ToString();
+                    res = FQuery.GetInteger(Convert.ToInt32(cmd.ArgList[0])).ToString();
                     break;
                 case TTraceQueryCommand.GetLong:
-                    long r10 = FQuery.GetLong(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r10.ToString();
+                    res = FQuery.GetLong(Convert.ToInt32(cmd.ArgList[0])).ToString();
                     break;
                 case TTraceQueryCommand.GetDouble:
-                    double r11 = FQuery.GetDouble(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r11.ToString();
+                    res = FQuery.GetDouble(Convert.ToInt32(cmd.ArgList[0])).ToString();
                     break;
                 case TTraceQueryCommand.GetDateTime:
-                    DateTime r12 = FQuery.GetDateTime(Convert.ToInt32(cmd.ArgList[0]));
                     // Uses the current culture's date format, so the caller must parse it with the
                     // same culture. The numeric results above are also formatted with the current
                     // culture.
-                    res = r12.ToString();
+                    res = FQuery.GetDateTime(Convert.ToInt32(cmd.ArgList[0])).ToString();
                     break;
                 case TTraceQueryCommand.GetFloat:
-                    float r13 = FQuery.GetFloat(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r13.ToString();
+                    res = FQuery.GetFloat(Convert.ToInt32(cmd.ArgList[0])).ToString();
                     break;
                 case TTraceQueryCommand.GetBoolean:
-                    bool r14 = FQuery.GetBoolean(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r14.ToString();
+                    res = FQuery.GetBoolean(Convert.ToInt32(cmd.ArgList[0])).ToString();
                     break;
                 case TTraceQueryCommand.GetColumnCount:
-                    int r15 = FQuery.GetColumnCount();
-                    res = r15.ToString();
+                    res = FQuery.GetColumnCount().ToString();
                     break;
                 case TTraceQueryCommand.GetColumnDataType:
-                    int r16 = FQuery.GetColumnDataType(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r16.ToString();
+                    res = FQuery.GetColumnDataType(Convert.ToInt32(cmd.ArgList[0])).ToString();
                     break;
                 case TTraceQueryCommand.GetRowCount:
-                    int r17 = FQuery.GetRowCount();
-                    res = r17.ToString();
+                    res = FQuery.GetRowCount().ToString();
                     break;
                 case TTraceQueryCommand.GetColumnIndex:
-                    int r18 = FQuery.GetColumnIndex(cmd.ArgList[0]);
-                    res = r18.ToString();
+                    res = FQuery.GetColumnIndex(cmd.ArgList[0]).ToString();
                     break;
                 case TTraceQueryCommand.GetString:
-                    string r19 = FQuery.GetString(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r19;
+                    res = FQuery.GetString(Convert.ToInt32(cmd.ArgList[0]));
                     break;
                 case TTraceQueryCommand.GetText:
-                    string r20 = FQuery.GetText(Convert.ToInt32(cmd.ArgList[0]));
-                    res = r20;
+                    res = FQuery.GetText(Convert.ToInt32(cmd.ArgList[0]));
                     break;
                 case TTraceQueryCommand.Close:
                     FQuery.Close();
@@ -284,9 +263,8 @@ namespace Quest.Tuning.SQLSvr.TraceMain
             int tmpInt = -1;
             // Hex text longer than eight digits does not fit in an int, so parsing fails and -1 is
             // returned with no answer file written.
-            bool res2 = int.TryParse(fname, System.Globalization.NumberStyles.HexNumber,
-                System.Globalization.CultureInfo.InvariantCulture, out tmpInt);
-            if (res2)
+            if (int.TryParse(fname, System.Globalization.NumberStyles.HexNumber,
+                System.Globalization.CultureInfo.InvariantCulture, out tmpInt))
             {
                 File.WriteAllText(Path.GetTempPath() + "qso" + tmpInt.ToString() + ".tmp",
                     string.Format("<XMLList><Status><ReturnValue><![CDATA[{0}]]></ReturnValue></Status></XMLList>", TXMLOperator.HtmlEncode(res)));
