@@ -14,6 +14,7 @@ using System.Threading;
 using System.Xml.Linq;
 
 using Mono.Unix;
+using Quest.Tuning.Common;
 
 namespace MainApp
 {
@@ -65,7 +66,7 @@ namespace MainApp
             using (Socket helper = NewSocket())
             {
                 helper.Connect(Address(FHelperHandle));
-                helper.Send(new long[] { FHandle, 0, bytes.Length }.SelectMany(BitConverter.GetBytes).ToArray());
+                helper.Send(new long[] { FHandle, (long)TMsgType.ExecuteNonDispatch, bytes.Length }.SelectMany(BitConverter.GetBytes).ToArray());
                 helper.Send(bytes);
                 number = ReceiveLongs(helper, 1)[0];
             }
