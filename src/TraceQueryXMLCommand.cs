@@ -46,7 +46,7 @@ namespace Quest.Tuning.SQLSvr.TraceMain
 
     /// <summary>
     /// Parsed from the ReturnType attribute but not used by the dispatcher, which picks the result
-    /// type by command. atText and atFloat share a default rule: "Text" has no case and falls back
+    /// type by command. atText is never given: "Text" has no case and falls back
     /// to atString.
     /// </summary>
     public enum TTraceQueryReturnType
